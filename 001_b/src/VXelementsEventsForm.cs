@@ -33,10 +33,6 @@ public partial class VXelementsEventsForm : System.Windows.Forms.Form
     VXeventInvoker                        mpArrowUpButtonClickedEventInvoker;
     VXeventInvoker                        mpArrowDownButtonClickedEventInvoker;
     VXprobe.SingleProbingMeasurementEventInvoker          mpSingleProbingMeasurementEventInvoker;
-    /// <summary>
-    /// Added in AttachToVXelementsEvents but never passed to RemoveEvent in
-    /// DetachFromVXelementsEvents.
-    /// </summary>
     VXprobe.MultipleProbingMeasurementsEventInvoker       mpMultipleProbingMeasurementsEventInvoker;
     private VXeventInvoker mpScanStartedEventInvoker = null;
     private VXeventInvoker mpScanStoppedEventInvoker = null;
@@ -102,6 +98,7 @@ public partial class VXelementsEventsForm : System.Windows.Forms.Form
                 ApiManager.VXelements.VXprobe.ArrowDownButtonEvent.RemoveEvent(mpArrowDownButtonClickedEventInvoker);
                 ApiManager.VXelements.VXprobe.CancelButtonLongClickedEvent.RemoveEvent(mpCancelButtonLongClickedEventInvoker);
                 ApiManager.VXelements.VXprobe.SingleProbingMeasurementEvent.RemoveEvent(mpSingleProbingMeasurementEventInvoker);
+                ApiManager.VXelements.VXprobe.MultipleProbingMeasurementsEvent.RemoveEvent(mpMultipleProbingMeasurementsEventInvoker);
                 ApiManager.VXelements.VXscan.ScanStartedEvent.RemoveEvent(mpScanStartedEventInvoker);
                 ApiManager.VXelements.VXscan.ScanStoppedEvent.RemoveEvent(mpScanStoppedEventInvoker);
                 ApiManager.VXelements.VXscan.ScanChangedEvent.RemoveEvent(mpScanChangedEventInvoker);
@@ -209,7 +206,7 @@ public partial class VXelementsEventsForm : System.Windows.Forms.Form
 
     // Once the client has required to attach to the VXelements program, we add the event handlers 
     // to the API events to monitor them
-    private void AttachToVXelementsEvents()
+    public void AttachToVXelementsEvents()
     {
         #region Event Handlers Creation
 
@@ -293,9 +290,10 @@ public partial class VXelementsEventsForm : System.Windows.Forms.Form
         int len = ppPositionArray.GetLength( 0 );
         for (i = 0; i < len; ++i)
         {
-            // Position and Direction are built per row but not used after the loop body.
+            // Each row is handed on to the client as one measurement.
             Point3dFloat Position = new Point3dFloat(ppPositionArray[i, 0], ppPositionArray[i, 1], ppPositionArray[i, 2]);
             Point3dFloat Direction = new Point3dFloat(ppDirectionArray[i, 0], ppDirectionArray[i, 1], ppDirectionArray[i, 2]);
+            ProbingMeasurementArrived?.Invoke(Position, Direction);
         }
     }
 
