@@ -15,6 +15,7 @@ using System.Linq;
 using System.Timers;
 using System.ComponentModel;
 using LMF.Tracker;
+using LMF.Tracker.Connection;
 using LMF.Tracker.BasicTypes.BoolValue;
 using LMF.Tracker.BasicTypes.Collections;
 using LMF.Tracker.BasicTypes.DoubleValue;
@@ -61,6 +62,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
         private AddInView.LevelAddInView _level = new LeicaAT500Level();
         private AddInView.ModelAddInView _modeling = new LeicaAT500Modeling();
         #endregion container members for delegations
+        private InstrumentConnectionHostEventHandlers _hostConnectEventHandlers = null;
         private readonly AutoResetEvent _isLaserStabilizedEvent = new AutoResetEvent(false);
         private bool isLaserStabilized = true;
         private readonly AutoResetEvent _isInitEvent = new AutoResetEvent(false);
@@ -1423,6 +1425,70 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                 ProcessLMFMeas(measurements);
             }
             measuringPoint = false;
+        }
+        /// <summary>
+        /// Turns arrived measurements into one host Measurement, the way the position handler
+        /// does, and hands it to the probing interface. Each point also becomes the fixed
+        /// position for the min-motion check, and feeds the loop check when it is on.
+        /// </summary>
+        /// <param name="measurements">the arrived measurements</param>
+        private void ProcessLMFMeas(MeasurementCollection measurements) {
+            LeicaAT500Probing iProbe = (LeicaAT500Probing)_probing;
+            Measurement returnedMeas = new Measurement();
+            // The approach vector is 12 mm out on 401/402/403 and 4 mm on all other models.
+            double approachDist = LeicaMF.Tkr.ProductName.Contains("401") || LeicaMF.Tkr.ProductName.Contains("402") || LeicaMF.Tkr.ProductName.Contains("403") ? 12 : 4;
+            foreach (LmfMeasurement lmfMeas in measurements) {
+                var meas = lmfMeas as SingleShotMeasurement3D;
+                if (meas == null) {
+                    continue;
+                }
+                NVectorSpheric pos = new NVectorSpheric();
+                pos.r = meas.Position.Coordinate3.Value;
+                pos.theta = 360 - meas.Position.Coordinate1.Value;
+                pos.phi = meas.Position.Coordinate2.Value;
+                NVector3 xyz = pos.GetCartesian();
+                NVector3 approachV = MeasurementUtilities.GetApproachVector(xyz, approachDist);
+                var meas6d = meas as SingleShotMeasurement6D;
+                if (meas6d != null) {
+                    NTransform probeTransform = new NTransform();
+                    probeTransform.SetRotation(Adjust6DMeasRotationAngles(meas6d.Rotation.Value1.Value, meas6d.Rotation.Value2.Value, meas6d.Rotation.Value3.Value));
+                    probeTransform.SetTranslation(ref xyz);
+                    returnedMeas.Add6dProbeMeas(probeTransform, approachV, meas.TimeStamp, meas.Temperature.Value, meas.Pressure.Value, meas.Humidity.Value);
+                } else {
+                    returnedMeas.Add3dProbeMeas(xyz, approachV, meas.TimeStamp, meas.Temperature.Value, meas.Pressure.Value, meas.Humidity.Value);
+                }
+                returnedMeas.info.Add(meas.Info.ToString());
+                fixedPosForMotionCheck = xyz;
+                if (loopCheckOn) {
+                    CheckLoopClosed(xyz);
+                }
+            }
+            iProbe?.OnMeasurement(returnedMeas);
+            // The packet after a beam break closes the probing session: the waiter started in
+            // StatusOnChanged sees this and sends probing-stopped.
+            if (sendProbingStoppedAtEndOfNextPacket) {
+                ptScanPacketSentAfterBeamBreak = true;
+            }
+        }
+        /// <summary>
+        /// A loop is closed when the target comes back within loopVal of the loop's first point
+        /// after at least one point away from it; the auto-stop timer then ends the scan and
+        /// waits for the target to move on before measuring the next loop.
+        /// </summary>
+        private void CheckLoopClosed(NVector3 xyz) {
+            if (!firstLoopPosSet) {
+                firstPosForLoop = xyz;
+                firstLoopPosSet = true;
+                return;
+            }
+            if (MeasurementUtilities.MovedFromFixed3dBySetDistance(firstPosForLoop, xyz, loopVal)) {
+                loopPtsTaken++;
+            } else if (loopPtsTaken > 0) {
+                logger.Debug("Loop closed after " + loopPtsTaken + " points");
+                firstLoopPosSet = false;
+                loopPtsTaken = 0;
+                StartAutoStopTimer();
+            }
         }
         public void ProcessTriggeredMeasurement(CustomTriggerProfile sender, TriggeredMeasurementCollection measurements) {
             LeicaAT500Probing iProbe = (LeicaAT500Probing)_probing;

@@ -24,6 +24,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
         public procWaitStatus eWaitingForTarget = procWaitStatus.FINISHED_SUCCESS;  // How did our wait for target to stabilize complete
 
         NVectorSpheric lastDrivenSpheric = new NVectorSpheric();
+        // Invalid until a drive has been made
+        NVector3 lastDrivenPoint = new NVector3(double.NaN, double.NaN, double.NaN);
+        NVector3 currentDrivePoint = new NVector3(double.NaN, double.NaN, double.NaN);
 
         // Do some slow down here
         private void InsertDelay(int ms)
@@ -456,6 +459,11 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 return false;
             }
         }   // End Tkr Drive to
+        public void FinishedDriveToPoint(bool success)
+        {
+            logger.Trace("<<<<<<<<<<<<calling OnDriveToPointCompleted, success = " + success.ToString());
+            _hostEventHandler.OnDriveToPointCompleted(success);
+        }
         public override bool AbortDriveTo()
         {
             bool success = true;

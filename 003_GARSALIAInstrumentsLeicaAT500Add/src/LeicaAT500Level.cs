@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Timers;
-using LeicaMF;
+using static GARSALIA.Instruments.LeicaAT500AddIn.LeicaMF;
 using GARSALIA.Instruments.AddInView;
 using GARSALIA.Core;
 using GARSALIA.Logging;
