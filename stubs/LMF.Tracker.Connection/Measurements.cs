@@ -133,33 +133,21 @@ namespace LMF.Tracker.MeasurementStatus
     /// <summary>
     /// Something that keeps the tracker from measuring, such as an initialization it needs.
     /// </summary>
-    public class MeasurementPrecondition
+    public class MeasurementPrecondition : LmfMessage
     {
-        internal MeasurementPrecondition(int number, string title, string description, string solution)
+        internal MeasurementPrecondition(int number, string title, string description, string solution) : base(number, title, description, solution)
         {
-            Number = number;
-            Title = title;
-            Description = description;
-            Solution = solution;
         }
-
-        public int Number { get; }
-        public string Title { get; }
-        public string Description { get; }
-        public string Solution { get; }
     }
 
+    /// <summary>
+    /// Empty on the simulated tracker, which starts initialized and with its laser warm.
+    /// </summary>
     public class MeasurementPreconditionCollection : LmfCollection<MeasurementPrecondition>
     {
+#pragma warning disable CS0067 // The simulated tracker has no preconditions to change.
         public event Action<MeasurementPreconditionCollection> Changed;
-
-        internal void Remove(int number)
-        {
-            if (Items.RemoveAll(p => p.Number == number) > 0)
-            {
-                Changed?.Invoke(this);
-            }
-        }
+#pragma warning restore CS0067
     }
 
     public class MeasurementStatusValue

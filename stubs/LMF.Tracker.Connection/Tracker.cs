@@ -210,7 +210,6 @@ namespace LMF.Tracker
             Task.Run(async () =>
             {
                 await Task.Delay(SimulatedMoveMilliseconds);
-                Measurement.Status.Preconditions.Remove(200004);
                 InitializeFinished?.Invoke(this, null);
             });
         }

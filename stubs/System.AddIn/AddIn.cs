@@ -124,8 +124,6 @@ namespace System.AddIn.Hosting
         internal Type AddInType { get; }
         public string Name => attribute.Name;
         public string Version => attribute.Version;
-        public string Publisher => attribute.Publisher;
-        public string Description => attribute.Description;
         public string AddInFullName => AddInType.FullName;
 
         public T Activate<T>(AppDomain target)
