@@ -69,6 +69,7 @@ namespace GARSALIA.Tests
             var link = new NTransform(10, 20, 30);
 
             link.SetRotationComponent(NAngleVector.Component.Z, 45, false);
+            link.SetRotationComponent(NAngleVector.Component.Y, 95, false);
             link.SetRotationComponent(NAngleVector.Component.Y, Math.PI / 6, true);
 
             AssertNear(new NAngleVector(10, 30, 45), link.GetRotation());
@@ -82,6 +83,15 @@ namespace GARSALIA.Tests
 
             Assert.True(MeasurementUtilities.IsStable(new NVector3(100.05, 0, 0), 0.1, 0.05));
             Assert.False(MeasurementUtilities.IsStable(new NVector3(101, 0, 0), 0.1, 0.05));
+
+            var still = new NVector3(200, 0, 0);
+            Assert.False(MeasurementUtilities.IsStable(still, 0.1, 1.0));
+            for (int i = 0; i < 11; i++)
+            {
+                Thread.Sleep(100);
+                MeasurementUtilities.IsStable(still, 0.1, 0.5);
+            }
+            Assert.True(MeasurementUtilities.IsStable(still, 0.1, 1.0));
         }
 
         [Fact]

@@ -12,6 +12,8 @@ namespace GARSALIA.Core
         private static readonly object sync = new object();
         private static readonly LinkedList<KeyValuePair<DateTime, NVector3>> history = new LinkedList<KeyValuePair<DateTime, NVector3>>();
         private static readonly Dictionary<double, NVector3> lastMovedValue = new Dictionary<double, NVector3>();
+        // The longest window asked for so far; the history is trimmed to it, as all callers share it.
+        private static double longestTime;
 
         /// <summary>
         /// Records position and tells whether the target has stayed within space of it for the
@@ -24,10 +26,12 @@ namespace GARSALIA.Core
             DateTime windowStart = now - TimeSpan.FromSeconds(time);
             lock (sync)
             {
+                longestTime = Math.Max(longestTime, time);
+                DateTime keepFrom = now - TimeSpan.FromSeconds(longestTime);
                 history.AddLast(new KeyValuePair<DateTime, NVector3>(now, position));
-                // The newest record at or before the window's start is kept, to show how far back
-                // the records reach.
-                while (history.First.Next != null && history.First.Next.Value.Key <= windowStart)
+                // The newest record at or before the longest window's start is kept, to show how
+                // far back the records reach.
+                while (history.First.Next != null && history.First.Next.Value.Key <= keepFrom)
                 {
                     history.RemoveFirst();
                 }
@@ -35,7 +39,8 @@ namespace GARSALIA.Core
                 {
                     return false;
                 }
-                return history.All(record => Distance(record.Value, position) <= space);
+                DateTime from = history.Last(record => record.Key <= windowStart).Key;
+                return history.Where(record => record.Key >= from).All(record => Distance(record.Value, position) <= space);
             }
         }
 

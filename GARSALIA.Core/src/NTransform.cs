@@ -11,6 +11,8 @@ namespace GARSALIA.Core
     {
         private double[,] rotation = { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
         private NVector3 translation = new NVector3();
+        // The angles last given to SetRotation; null when the rotation was made another way.
+        private NAngleVector angles = new NAngleVector();
 
         public NTransform()
         {
@@ -26,6 +28,7 @@ namespace GARSALIA.Core
 
         public void SetRotation(NAngleVector angles)
         {
+            this.angles = new NAngleVector(angles.x, angles.y, angles.z);
             rotation = Multiply(Multiply(RotX(angles.x), RotY(angles.y)), RotZ(angles.z));
         }
 
@@ -34,6 +37,7 @@ namespace GARSALIA.Core
         /// </summary>
         public void SetZYXRotation(NAngleVector angles)
         {
+            this.angles = null;
             rotation = Multiply(Multiply(RotZ(angles.z), RotY(angles.y)), RotX(angles.x));
         }
 
@@ -57,12 +61,12 @@ namespace GARSALIA.Core
         }
 
         /// <summary>
-        /// Replaces one of the rotation angles, keeping the other two.
+        /// Replaces one of the rotation angles given to SetRotation, keeping the other two.
         /// </summary>
         public void SetRotationComponent(NAngleVector.Component component, double value, bool inRadians)
         {
             double degrees = inRadians ? ToDegrees(value) : value;
-            NAngleVector angles = GetRotation();
+            NAngleVector angles = this.angles ?? GetRotation();
             switch (component)
             {
                 case NAngleVector.Component.X:
@@ -93,7 +97,7 @@ namespace GARSALIA.Core
         /// </summary>
         public static NTransform operator *(NTransform a, NTransform b)
         {
-            var result = new NTransform();
+            var result = new NTransform { angles = null };
             result.rotation = Multiply(a.rotation, b.rotation);
             NVector3 moved = Rotate(a.rotation, b.translation);
             result.translation = new NVector3(moved.x + a.translation.x, moved.y + a.translation.y, moved.z + a.translation.z);

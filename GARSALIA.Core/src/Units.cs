@@ -36,7 +36,6 @@ namespace GARSALIA.Core
         }
 
         public double Value;
-        public UnitType Units = UnitType.Celsius;
     }
 
     public class UnitOfPressure
@@ -47,17 +46,10 @@ namespace GARSALIA.Core
         }
 
         public double Value;
-        public UnitType Units = UnitType.Pascal;
     }
 
     public class UnitOfHumidity
     {
-        public enum UnitType
-        {
-            Percent
-        }
-
         public double Value;
-        public UnitType Units = UnitType.Percent;
     }
 }

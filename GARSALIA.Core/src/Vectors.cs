@@ -89,11 +89,6 @@ namespace GARSALIA.Core
             double p = phi * Math.PI / 180.0;
             return new NVector3(r * Math.Sin(p) * Math.Cos(t), r * Math.Sin(p) * Math.Sin(t), r * Math.Cos(p));
         }
-
-        public override string ToString()
-        {
-            return $"(D {r:0.####}, H {theta:0.####}, V {phi:0.####})";
-        }
     }
 
     /// <summary>

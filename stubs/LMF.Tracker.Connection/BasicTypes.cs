@@ -150,33 +150,21 @@ namespace LMF.Tracker.BasicTypes
 namespace LMF.Tracker.BasicTypes.DoubleValue
 {
     /// <summary>
-    /// A reading of the tracker; Changed tells of a new reading.
+    /// A reading of the tracker. The stand-in's readings do not change, so Changed is never raised.
     /// </summary>
     public class ReadOnlyDoubleValue
     {
-        private double value;
-
         internal ReadOnlyDoubleValue(string label, double value)
         {
             Label = label;
-            this.value = value;
+            Value = value;
         }
 
         public string Label { get; }
-        public double Value => value;
-        public event Action<ReadOnlyDoubleValue, double> Changed;
+        public double Value { get; }
+        public event Action<ReadOnlyDoubleValue, double> Changed { add { } remove { } }
 
-        internal void Update(double newValue)
-        {
-            if (value == newValue)
-            {
-                return;
-            }
-            value = newValue;
-            Changed?.Invoke(this, newValue);
-        }
-
-        public override string ToString() => value.ToString(CultureInfo.InvariantCulture);
+        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>

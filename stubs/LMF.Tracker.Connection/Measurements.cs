@@ -72,13 +72,6 @@ namespace LMF.Tracker.MeasurementResults
 
     public class SingleShotRotation
     {
-        internal SingleShotRotation(double value1, double value2, double value3)
-        {
-            Value1 = new ReadOnlyDoubleValue("Rotation 1", value1);
-            Value2 = new ReadOnlyDoubleValue("Rotation 2", value2);
-            Value3 = new ReadOnlyDoubleValue("Rotation 3", value3);
-        }
-
         public ReadOnlyDoubleValue Value1 { get; }
         public ReadOnlyDoubleValue Value2 { get; }
         public ReadOnlyDoubleValue Value3 { get; }

@@ -34,10 +34,7 @@ namespace System.AddIn.Hosting
 {
     public enum AddInSecurityLevel
     {
-        Internet,
-        Intranet,
-        FullTrust,
-        Host
+        FullTrust
     }
 
     public static class AddInStore

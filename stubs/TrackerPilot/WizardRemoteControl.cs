@@ -1,6 +1,7 @@
 // Stand-in for the wizard remote control of Leica Tracker Pilot, a separate program that runs the
 // tracker's check and compensation wizards. It cannot run a wizard here; its result is computed
 // from its arguments alone: the path to Tracker Pilot, the wizard type and the tracker's address.
+// An empty path stands for the installed Tracker Pilot; a path that is given must exist.
 using System;
 using System.IO;
 using System.Net;
@@ -46,7 +47,7 @@ namespace TrackerPilot.WizardRemoteControl
 
         private static EWizardResult Run(string trackerPilotPath, string ipAddress, bool knownWizard)
         {
-            if (string.IsNullOrEmpty(trackerPilotPath) || !File.Exists(trackerPilotPath))
+            if (!string.IsNullOrEmpty(trackerPilotPath) && !File.Exists(trackerPilotPath))
             {
                 return EWizardResult.Invalid_Tracker_Pilot_Path;
             }
