@@ -122,6 +122,7 @@ namespace GARSALIA.Instruments.AddInFramework
         {
             var token = (AddInToken)tok;
             success = true;
+            AddInProcess process = null;
             // Unit tests always run add-ins in the current domain, whatever level was requested.
             if (Core.Globals.InUnitTest)
             {
@@ -138,12 +139,11 @@ namespace GARSALIA.Instruments.AddInFramework
                         // A fresh GUID suffix keeps the domain name unique when the same add-in is
                         // loaded more than once.
                         var name = token.Name + Guid.NewGuid();
-                        AppDomain.CreateDomain(name);
                         return token.Activate<T>(AddInSecurityLevel.FullTrust, name);
 
                     case MafIsolation.Process:
                         // Each activation starts its own add-in process.
-                        var process = new AddInProcess();
+                        process = new AddInProcess();
                         process.Start();
                         return token.Activate<T>(process, AddInSecurityLevel.FullTrust);
 
@@ -155,6 +155,7 @@ namespace GARSALIA.Instruments.AddInFramework
             }
             catch (Exception)
             {
+                process?.Shutdown();
                 success = false;
                 return default(T);
             }

@@ -152,6 +152,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
             delayTimer.Start();
             waiter.WaitOne();
             delayTimer.Dispose();
+            waiter.Dispose();
         }
         public bool scannerOn {
             get {
@@ -306,6 +307,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                 }
                 inputConnectionAttributes.Serialize(); //serialize connection information after connection succeeded
                 SavedConnectionAttributes.SetEqualTo(inputConnectionAttributes);
+            } else {
+                conStatus.hudStat = hudStatusType.ErrorLog;
+                return false;
             }
 
             // Only the digits of both names are compared. "Leica AT500 Laser Tracker" and a
@@ -604,7 +608,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                     ctrlPower.SetType(PowerType.USBEIS);
                 } else if (ebat == EPowerSource.Extra_Battery) {
                     ctrlPower.SetType(PowerType.AC_DC);
-                    ctrlPower.SetPowerLevel(LeicaMF.Tkr.PowerSource.SensorPowerStatus.Level.Value);
+                    ctrlPower.SetPowerLevel(LeicaMF.Tkr.PowerSource.ControllerPowerStatus.Level.Value);
                 }
                 PowerSource ctrlPowerMessage = new PowerSource(ctrlPower);
                 _hostConnectEventHandlers.OnPowerSourceInfo(ctrlPowerMessage);
@@ -1609,7 +1613,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
             // Each start resets the distance to 50 and fires once after 2.5 s, because the handler
             // disables the timer first.
             minMotionDistance = 50;
-            // Each call adds another handler to the same timer.
+            autoStopTimer.Elapsed -= OnAutoStopTimer;
             autoStopTimer.Elapsed += new ElapsedEventHandler(OnAutoStopTimer);
             autoStopTimer.Interval = 2500;
             autoStopTimer.Enabled = true;
@@ -2003,6 +2007,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
         /// <param name="target">the selected target</param>
         private void Targets_SelectedChanged(TargetCollection sender, Target target) {
             logger.Info("LMF- TARGET CHANGE! new target " + target?.ProductName + "current targ type " + currentTargetAttributes.targType.ToString());
+            if (target == null) {
+                return;
+            }
 
             // newTarget is true when the name is the same as the previous selection. Selecting a
             // reflector with an unchanged name then stops after the HUD update.
@@ -2055,7 +2062,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                     }
                     currentTargetAttributes.targType = targetType.BpScan;
                     currobjname = target.ProductName + target.Name;
-                    lmfLockOnToken = bpp.GetLockOnToken();
+                    lmfLockOnToken = target.GetLockOnToken();
                     if (iProbe != null) {
                         iProbe.GetAcquisitionProfiles();
                     }
@@ -2149,9 +2156,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                     lmfLockOnToken = currReflector.GetLockOnToken();
                     return;
                 } else if (LeicaMF.Tkr.Targets.PreSelected is PassiveProbe) {
-                    BProbePlus bpp = target as BProbePlus;
                     currentTargetAttributes.targType = targetType.BpScan;
-                    lmfLockOnToken = bpp.GetLockOnToken();
+                    lmfLockOnToken = target.GetLockOnToken();
                     return;
                 }
             } else if (target is ActiveProbe) {

@@ -40,6 +40,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             myTimer.Start();
             waiter.WaitOne();
             myTimer.Dispose();
+            waiter.Dispose();
         }
 
 
@@ -71,8 +72,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
 
         public override bool PopVideoDrive()
         {
-            ShowOVC();
-            return true;
+            return ShowOVC();
         }
 
         private bool ShowOVC()
@@ -652,9 +652,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 throw;
             }
 
-            // Polls every 100 ms until a search callback or AbortTargetSearch moves eSearchWaiting
-            // away from NEW. If FindTarget returns false without changing the status, this loop
-            // does not end on its own.
+            // Polls every 100 ms until a search callback, AbortTargetSearch or a failed start in
+            // FindTarget moves eSearchWaiting away from NEW.
             while (eSearchWaiting == procWaitStatus.NEW)
             {
                 InsertDelay(100); // hold the drivepoint thread, we need the target search thread to get the events.
@@ -688,12 +687,14 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 parent.SendHUDStatusMsg(hudStatusType.NORMAL); 
                 // EXCEPTION -> MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
+                eSearchWaiting = procWaitStatus.FINISHED_FAIL;
                 return false;
             }
             catch (Exception)
             {
                 // EXCEPTION -> MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, "LMF Target Search Exception", true);
+                eSearchWaiting = procWaitStatus.FINISHED_FAIL;
                 return false;
             }
             return true;

@@ -22,7 +22,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
 
         public override bool Connect()
         {
-            // Subscribes each call, so repeated Connect calls add duplicate handlers.
+            Tkr.InclinationSensor.BubbleReadout.BubbleReadoutArrived -= OnBubbleReadoutArrived;
             Tkr.InclinationSensor.BubbleReadout.BubbleReadoutArrived += OnBubbleReadoutArrived;
             return true;
         }
@@ -190,9 +190,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
         public override bool CanMonitorLevel(out InstrumentAction LevelMonitorParams)
         {
             CreateLevelMonitorParameters();
-            // This copy is tagged AT_LevelMeasure even though the cached action is
-            // AT_LevelMonitor.
-            LevelMonitorParams = new InstrumentAction(AcType.AT_LevelMeasure);
+            LevelMonitorParams = new InstrumentAction(AcType.AT_LevelMonitor);
             LevelMonitorParams.name = monitorLevel.name;
             foreach (IActionParameter param in monitorLevel.parameters)
                 LevelMonitorParams.parameters.Add(param);
@@ -356,6 +354,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             delayTimer.Start();
             waiter.WaitOne();   // wait for the Timer thread to tell us to continue.
             delayTimer.Dispose();
+            waiter.Dispose();
         }
     } //end classLeicaAT500Level
 }

@@ -52,6 +52,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             timer.Start();
             waiter.WaitOne();
             timer.Dispose();
+            waiter.Dispose();
         }
         #endregion
         public void SetParent(LeicaAT500AddIn _parent)
@@ -211,6 +212,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                         }
                         targAtt.targType = targetType.BPROBEM;
                         isTargetSelectable = bProbeM?.IsSelectable ?? true;
+                        name = bProbeM?.ProductName + bProbeM?.Name;
                         return true;
                     }
                 }
@@ -496,8 +498,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                             }
 
                             // Probes are matched against the selected target, not the preselected
-                            // one, and this throws if nothing is selected.
-                            if (LeicaMF.Tkr.Targets.Selected.ToString().Equals(probe.name))
+                            // one.
+                            if (LeicaMF.Tkr.Targets.Selected?.ToString().Equals(probe.name) == true)
                             {
                                 probe.lastSelected = true;
                                 preselectedFound = true;
@@ -529,9 +531,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.LOCKINFO_SELECTTARGET, "Leica controller will not set selected target until beam is locked.", false);
             }
 
-            // Throws when nothing is preselected. Reflectors are looked up by Name, but the
-            // preselected comparison uses ToString.
-            if(LeicaMF.Tkr.Targets.PreSelected.ToString().Equals(name) == false) //only select target if not already selected, this will make things more efficient
+            // Reflectors are looked up by Name, but the preselected comparison uses ToString.
+            if(LeicaMF.Tkr.Targets.PreSelected?.ToString().Equals(name) != true) //only select target if not already selected, this will make things more efficient
             {
                 Reflector reflector = LeicaMF.Tkr.Targets.OfType<Reflector>().FirstOrDefault(t => t.Name.Equals(name));
                 if (reflector == null)
@@ -848,7 +849,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
 
                         ActionParamIntWithRange packetRateParam = new ActionParamIntWithRange(profile?.PacketRate.Label, profile?.PacketRate.Value ?? 0, profile?.PacketRate.MinValue ?? 0, profile?.PacketRate.MaxValue ?? 0);
                         TimeActionParamRangedDouble minPktTimeDelay = new TimeActionParamRangedDouble(profile?.MinimalTimeDelay.Label, UnitOfTime.UnitType.MILLISECOND, profile?.MinimalTimeDelay.Value ?? 0, profile?.MinimalTimeDelay.MinValue ?? 0, profile?.MinimalTimeDelay.MaxValue ?? 0);
-                        FrequencyParamRangedDouble intSrcMeasFreq = new FrequencyParamRangedDouble("Internal Source Meas Freq", 250, 0.1, 1000);
+                        FrequencyParamRangedDouble intSrcMeasFreq = new FrequencyParamRangedDouble("Internal Source Meas Freq", 250, 1, 1000);
 
                         customTrigAction.parameters.Add(clkSrcParam);
                         customTrigAction.parameters.Add(startStopPolParam);
@@ -1027,10 +1028,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                                     }
 
                                     IActionParamDoubleWithRange intSrcMeasFreq = act.GetParameterByName("Internal Source Meas Freq") as IActionParamDoubleWithRange;
-                                    // The accepted range here is 1 to 1000 Hz, while the value
-                                    // offered to the host in GetAcquisitionProfiles allows down to
-                                    // 0.1, so anything from 0.1 up to 1 is reported as an error
-                                    // rather than applied.
+                                    // The accepted range here is 1 to 1000 Hz, as offered to the
+                                    // host in GetAcquisitionProfiles.
                                     if(intSrcMeasFreq.value < 1)
                                     {
                                         parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.ERROR_TRACKER_NOT_RECOVERABLE, "Internal Meas Frequency Less than Minimum Value of " + 1, false);
@@ -1326,6 +1325,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
 
         public bool Measure()
         {
+            // The add-in restarts a stopped run here, so a Stable Points flag left from it is not
+            // taken as a second request.
+            isStablePtMeasuring = false;
             return Measure(activeProfile);
         }
 
@@ -1339,6 +1341,8 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             // Read before SetCurrentAcquisitionProfile, because that call clears
             // _lastCommandWasDrive when it short-circuits on a repeated profile name.
             bool commandWasDrive = parent._lastCommandWasDrive; //needed later after transitioning to the right mode
+            // Likewise read before it, because that call clears isStablePtMeasuring.
+            bool wasStablePtMeasuring = isStablePtMeasuring;
 
             bool retVal = SetCurrentAcquisitionProfile(acquisitionName);
             if (retVal == false)
@@ -1450,7 +1454,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
     // A second Stable Points request while one is running acts as a toggle and stops it.
     if (acquisitionName == "Stable Points")
             {
-                if (isStablePtMeasuring == false)
+                if (wasStablePtMeasuring == false)
                 {
                     isStablePtMeasuring = true;
                     parent.BeginWaitForStableAndRestartMeas();
@@ -1665,9 +1669,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
         }
         #region Event handling helper ----
         /// <summary>
-        /// Auto reset means one registration releases one parked tip-change forward.
+        /// Manual reset means one registration releases every parked tip-change forward.
         /// </summary>
-        private AutoResetEvent _probingEventHandlerWait = new AutoResetEvent(false);
+        private ManualResetEvent _probingEventHandlerWait = new ManualResetEvent(false);
 
         public override void RegisterProbeEventHandler(ProbeHostEventHandlers handler)
         {

@@ -221,5 +221,13 @@ namespace System.AddIn.Hosting
         }
 
         public int ProcessId => Process.GetCurrentProcess().Id;
+
+        /// <summary>
+        /// Nothing was started, so there is nothing to end.
+        /// </summary>
+        public bool Shutdown()
+        {
+            return true;
+        }
     }
 }
