@@ -45,7 +45,7 @@ namespace b
         {
             // Reads the value stored under the same key that GetObjectData writes, so the nested
             // exception survives a serialization round trip.
-            NestedException = ((Exception) info.GetValue("NestedException", typeof(Exception)));
+            NestedException = (Exception) info.GetValue("NestedException", typeof(Exception));
         }
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException) :
             base(message, innerException)
@@ -64,12 +64,12 @@ namespace b
         /// string.Format.
         /// </summary>
         public override string ToString() => 
-            string.Format((string) ModuleLoadExceptionHandlerException.formatString,(object[]) new object[4]
+            string.Format(formatString, new object[4]
             {
-                base.GetType(),
-                (object) (string) (Message == null ? string.Empty : Message),
-                (object) (string) (InnerException == null ? string.Empty : InnerException.ToString()),
-                (object) (string) (NestedException == null ? string.Empty : NestedException.ToString())
+                GetType(),
+                Message == null ? string.Empty : Message,
+                InnerException == null ? string.Empty : InnerException.ToString(),
+                NestedException == null ? string.Empty : NestedException.ToString()
             });
 
         [SecurityCritical]
