@@ -71,7 +71,7 @@ namespace GARSALIA.Instruments.AddInFramework
         public static bool UnLoadInstrumentAddIn(object addin)
         {
             logger.Info("UnLoadInstrumentAddIn called");
-            var isSuch = false;
+            var unloaded = false;
             if (addin != null)
             {
 
@@ -87,7 +87,7 @@ namespace GARSALIA.Instruments.AddInFramework
 
                     addinCtl.Shutdown();
 
-                    isSuch = true;
+                    unloaded = true;
                 }
                 catch (CannotUnloadAppDomainException ex)
                 {
@@ -101,7 +101,7 @@ namespace GARSALIA.Instruments.AddInFramework
                 }
             }
 
-            return isSuch;
+            return unloaded;
         }
 
         /// <summary>

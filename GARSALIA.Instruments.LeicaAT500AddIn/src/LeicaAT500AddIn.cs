@@ -1541,19 +1541,19 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                 }
             }
 
-            NTransform wltape = new NTransform();
-            NAngleVector r360ape = new NAngleVector(esRotX, esRotY, esRotZ);
-            wltape.SetZYXRotation(r360ape);
+            NTransform probeRotation = new NTransform();
+            NAngleVector probeAngles = new NAngleVector(esRotX, esRotY, esRotZ);
+            probeRotation.SetZYXRotation(probeAngles);
             NTransform tipPosOff = new NTransform(0, 0, -90); //-y-axis
-            NTransform copitchoff = new NTransform(90, 0, 0);
+            NTransform pitchOffset = new NTransform(90, 0, 0);
             if (isSingleFace) {
                 NAngleVector pitch = new NAngleVector(180, 0, 0);
-                copitchoff.SetRotation(pitch);
+                pitchOffset.SetRotation(pitch);
             }
             // The multiplication order is significant. The tip offset is applied on the left and
             // the pitch offset on the right of the probe rotation.
-            NTransform totalrotofffff = tipPosOff * wltape * copitchoff;
-            return totalrotofffff.GetRotation();
+            NTransform totalRotation = tipPosOff * probeRotation * pitchOffset;
+            return totalRotation.GetRotation();
         }
         /// <summary>
         /// reinitiates measurment after waiting for stable
@@ -1573,13 +1573,13 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
         }
         async Task WaitForNextMeasPacketSendAndSendProbingStopped(CancellationToken ct) {
             LeicaAT500Probing iProbe = (LeicaAT500Probing)_probing;
-            int ittns = 0;
+            int iterations = 0;
             try {
                 logger.Info(">>>>>>>>>>>>>>>>>entering loop WaitForNextMeasPacketSendAndSendProbingStopped");
                 while (measPacketSendLoopCheck) {
                     // 200 passes of 5 ms give about one second before probing-stopped is sent
                     // without a packet.
-                    if (ittns >= 200) {
+                    if (iterations >= 200) {
                         sendProbingStoppedAtEndOfNextPacket = false;
                         iProbe.OnProbingStopped();
                         ptScanPacketSentAfterBeamBreak = true;
@@ -1595,7 +1595,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                             break;
                         }
                         await Task.Delay(5, ct);
-                        ittns++;
+                        iterations++;
                     }
                 }
                 logger.Info(">>>>>>>>>>>>>>>>>leaving loop WaitForNextMeasPacketSendAndSendProbingStopped");
@@ -2034,10 +2034,10 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                 string currobjname = LeicaMF.Tkr.Targets.Selected.Name;
                 // 19.05 is used when the selectable target is neither a reflector nor a passive
                 // probe.
-                double injectantTip = 19.05;
+                double radiusMM = 19.05;
                 if (LeicaMF.Tkr.Targets.Selected is Reflector) {
                     Reflector curRef = LeicaMF.Tkr.Targets.Selected as Reflector;
-                    injectantTip = curRef.SurfaceOffset.Value;
+                    radiusMM = curRef.SurfaceOffset.Value;
                     if (currobjname.Contains("RRR")) {
                         currentTargetAttributes.targType = targetType.RRR;
                     } else if (currobjname.Contains("TBR")) {
@@ -2055,10 +2055,10 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                 } else if (LeicaMF.Tkr.Targets.Selected is PassiveProbe) {
                     BProbePlus bpp = target as BProbePlus;
                     if (bpp?.TipCompensation != null) {
-                        injectantTip = bpp.TipCompensation.BallRadius.Value;
+                        radiusMM = bpp.TipCompensation.BallRadius.Value;
                     } else {
                         // A B-Probe without tip compensation falls back to a 12.7 radius.
-                        injectantTip = 12.7;
+                        radiusMM = 12.7;
                     }
                     currentTargetAttributes.targType = targetType.BpScan;
                     currobjname = target.ProductName + target.Name;
@@ -2070,7 +2070,7 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn {
                         iProbe?.OnMeasureProfileChange("Stationary");
                     }
                 }
-                iProbe?.OnTipChange(injectantTip, currobjname, true, currentTargetAttributes);
+                iProbe?.OnTipChange(radiusMM, currobjname, true, currentTargetAttributes);
                 // This restarts stable-point measuring that was stopped when switching away from
                 // an active probe.
                 if (needToRestartProbingMeas) {

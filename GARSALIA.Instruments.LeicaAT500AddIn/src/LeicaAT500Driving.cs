@@ -87,11 +87,11 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug(summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug(summary);
                 // EXCEPTION -> HUD/STATUS MESSAGE
-                parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.NACK, summump, false);
+                parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.NACK, summary, false);
                 return false;
             }
             catch (Exception ex)
@@ -437,9 +437,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug("DriveToPoint Exception: " + summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug("DriveToPoint Exception: " + summary);
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 eDriveToWaiting = procWaitStatus.FINISHED_FAIL;
                 eWaitingForTarget = procWaitStatus.FINISHED_FAIL;
@@ -474,9 +474,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug(summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug(summary);
                 // EXCEPTION -> HUD/STATUS MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 success = false;
@@ -575,9 +575,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 }
                 catch (LmfException e)
                 {
-                    string summump = "Following Exceptions were thrown:\n\n";
-                    summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                    logger.Debug(summump);
+                    string summary = "Following Exceptions were thrown:\n\n";
+                    summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                    logger.Debug(summary);
                     // EXCEPTION -> HUD/STATUS MESSAGE
                     parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 }
@@ -591,9 +591,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 }
                 catch (LmfException e)
                 {
-                    string summump = "Following Exceptions were thrown:\n\n";
-                    summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                    logger.Debug(summump);
+                    string summary = "Following Exceptions were thrown:\n\n";
+                    summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                    logger.Debug(summary);
                     // EXCEPTION -> HUD/STATUS MESSAGE
                     parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 }
@@ -607,9 +607,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
                 }
                 catch (LmfException e)
                 {
-                    string summump = "Following Exceptions were thrown:\n\n";
-                    summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                    logger.Debug(summump);
+                    string summary = "Following Exceptions were thrown:\n\n";
+                    summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                    logger.Debug(summary);
                     // EXCEPTION -> HUD/STATUS MESSAGE
                     parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 }
@@ -681,9 +681,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug(summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug(summary);
                 parent.SendHUDStatusMsg(hudStatusType.NORMAL); 
                 // EXCEPTION -> MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
@@ -715,9 +715,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug(summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug(summary);
                 // EXCEPTION -> HUD/STATUS MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 success = false;
@@ -781,9 +781,9 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
             }
             catch (LmfException e)
             {
-                string summump = "Following Exceptions were thrown:\n\n";
-                summump = summump + e.Number + " " + e.Title + "\n" + e.Message;
-                logger.Debug(summump);
+                string summary = "Following Exceptions were thrown:\n\n";
+                summary = summary + e.Number + " " + e.Title + "\n" + e.Message;
+                logger.Debug(summary);
                 // EXCEPTION -> HUD/STATUS MESSAGE
                 parent.SendHUDStatusMsgwGenStatStrg(hudStatusType.MSG, e.Message, true);
                 success = false;

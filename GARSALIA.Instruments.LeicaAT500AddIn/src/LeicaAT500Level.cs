@@ -179,11 +179,11 @@ namespace GARSALIA.Instruments.LeicaAT500AddIn
 
                 // The threshold runs from 0.00001 to 45.0 in the host profile's angle units,
                 // seeded from the tracker's current value; it needs parent set first.
-                AngleActionParamRangedDouble AClTiltMonitorThreshold = new AngleActionParamRangedDouble("ThresholdDeg", parent.GetInstrumentUnitsProfile().AngleUnits,
+                AngleActionParamRangedDouble threshold = new AngleActionParamRangedDouble("ThresholdDeg", parent.GetInstrumentUnitsProfile().AngleUnits,
                     Tkr.InclinationSensor.Monitoring.Threshold.Value,
                     0.00001,
                     45.0);
-                monitorLevel.parameters.Add(AClTiltMonitorThreshold);
+                monitorLevel.parameters.Add(threshold);
             }
         }
 
