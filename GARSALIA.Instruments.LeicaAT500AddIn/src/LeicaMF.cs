@@ -1,4 +1,3 @@
-using static GARSALIA.Instruments.LeicaAT500AddIn.LeicaMF;
 using LMF.Tracker;
 
 namespace GARSALIA.Instruments.LeicaAT500AddIn
